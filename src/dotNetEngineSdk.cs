@@ -535,7 +535,7 @@ namespace RALVENIX
         public System.Collections.Generic.IEnumerable<ParameterInfo> EnumBitsInParent(string parentParam)
         {
             COM.IEnumParameter cenum_parameter;
-            database.EnumParameterGroupMap(parentParam, out cenum_parameter);
+            database.EnumBitsInParent(parentParam, out cenum_parameter);
             return new ParameterInfoEnumerable(cenum_parameter);
         }
 
