@@ -83,7 +83,7 @@ namespace RALVENIX.Tests
             calibration.Write("IdleSpeed", 0, 950);
             calibration.Write("FuelMap", 0, 4, 1, 0, new[] { 4.0 });
             System.IO.Stream stream;
-            calibration.Retrieve(out stream, Calibration.EType.MotoTune);
+            calibration.Retrieve(out stream, default(Calibration.EType));
 
             Calibration saved = Offline(stream);
             string id, comment, calibrator;
