@@ -19,14 +19,20 @@ namespace RALVENIX.Tests
             return value;
         }
 
+        Programmer Program(IProgrammerStatus sink)
+        {
+            Programmer programmer;
+            session.Program("PORT2", out programmer);
+            programmer.Advise(sink);
+            return programmer;
+        }
+
         [Fact]
         public void ProgramsAnEmptyPort()
         {
             List<ReportInfo> reports = new List<ReportInfo>();
             ProgramStatus status = new ProgramStatus((user_data, infos) => reports.AddRange(infos));
-            Programmer programmer;
-            session.Program("PORT2", out programmer);
-            programmer.Advise(status);
+            Programmer programmer = Program(status);
             programmer.Start(Image(), 0);
             Assert.Equal(0, status.WaitFinish());
             programmer.Close();
@@ -46,9 +52,7 @@ namespace RALVENIX.Tests
         public void CancelLeavesThePortAsItWas()
         {
             ProgramStatus status = new ProgramStatus();
-            Programmer programmer;
-            session.Program("PORT2", out programmer);
-            programmer.Advise(status);
+            Programmer programmer = Program(status);
             programmer.Start(Image(), 0);
             programmer.Cancel();
             Assert.NotEqual(0, status.WaitFinish());
@@ -59,9 +63,7 @@ namespace RALVENIX.Tests
         public void ProgressDialogFollowsTheRun()
         {
             ProgramStatusGui gui = new ProgramStatusGui();
-            Programmer programmer;
-            session.Program("PORT2", out programmer);
-            programmer.Advise(gui);
+            Programmer programmer = Program(gui);
             gui.Shown += (sender, e) => programmer.Start(Image("800", "850"), 0);
             Assert.Equal(DialogResult.OK, gui.ShowDialog());
             Assert.Equal("Programming PORT2", gui.Text);
@@ -72,9 +74,7 @@ namespace RALVENIX.Tests
         public void ProgressDialogEndsWithAbortOrCancel()
         {
             ProgramStatusGui gui = new ProgramStatusGui();
-            Programmer programmer;
-            session.Program("PORT2", out programmer);
-            programmer.Advise(gui);
+            Programmer programmer = Program(gui);
             gui.Shown += (sender, e) =>
             {
                 programmer.Start(Image(), 0);
@@ -99,13 +99,11 @@ namespace RALVENIX.Tests
             merger.Retrieve(out merged);
             merger.Close();
 
-            Programmer programmer;
-            session.Program("PORT2", out programmer);
+            ProgramStatus status = new ProgramStatus();
+            Programmer programmer = Program(status);
             programmer.ModuleDefnDataMerge(merged, 0, out merger);
             merger.MergeItem(new[] { new MergeItem { Name = "Owner", Value = "Lab" } }, out results);
             merger.Retrieve(out merged);
-            ProgramStatus status = new ProgramStatus();
-            programmer.Advise(status);
             programmer.Start(merged, 0);
             status.WaitFinish();
             Assert.Equal(950.0, ReadOn("PORT2", "IdleSpeed"));
