@@ -41,12 +41,17 @@ namespace RALVENIX.COM
 
         public void EnumParameters(uint storage, out IEnumParameter parameters)
         {
-            parameters = new ParameterEnum(ecu.Parameters.Where(p => !IsMap(p) && (storage == 0 || (uint)p.Storage == storage)).Select(p => p.Info()));
+            parameters = Infos(p => !IsMap(p) && (storage == 0 || (uint)p.Storage == storage));
         }
 
         public void EnumMaps(uint storage, out IEnumParameter parameters)
         {
-            parameters = new ParameterEnum(ecu.Parameters.Where(p => IsMap(p) && (storage == 0 || (uint)p.Storage == storage)).Select(p => p.Info()));
+            parameters = Infos(p => IsMap(p) && (storage == 0 || (uint)p.Storage == storage));
+        }
+
+        IEnumParameter Infos(System.Func<Parameter, bool> selected)
+        {
+            return new ParameterEnum(ecu.Parameters.Where(selected).Select(p => p.Info()));
         }
 
         static bool IsMap(Parameter parameter)
@@ -56,12 +61,12 @@ namespace RALVENIX.COM
 
         public void EnumParameterGroupMap(string group, out IEnumParameter parameters)
         {
-            parameters = new ParameterEnum(ecu.Parameters.Where(p => p.Group == group).Select(p => p.Info()));
+            parameters = Infos(p => p.Group == group);
         }
 
         public void EnumBitsInParent(string parent, out IEnumParameter parameters)
         {
-            parameters = new ParameterEnum(ecu.Parameters.Where(p => p.Parent == parent).Select(p => p.Info()));
+            parameters = Infos(p => p.Parent == parent);
         }
 
         public void EnumEnumVarPairs(string param, out IEnumEnumPair pairs)
