@@ -885,28 +885,39 @@ namespace RALVENIX
         }
 
         /// <summary>
-        /// Whatever count the wrapped stream returns is written to bytes_read, so 0 tells the
-        /// caller the stream has ended.
+        /// Whatever count the wrapped stream returns is written to bytes_read, when the caller
+        /// passes one, so 0 tells the caller the stream has ended.
         /// </summary>
         public void Read(byte[] buffer, int size, IntPtr bytes_read)
         {
             int read64 = Math.Min(size, int.MaxValue);
             int read = stream.Read(buffer, 0, read64);
-            Marshal.WriteInt32(bytes_read, read);
+            if (bytes_read != IntPtr.Zero)
+            {
+                Marshal.WriteInt32(bytes_read, read);
+            }
         }
 
         public void Write(byte[] data, int size, IntPtr pcbWritten)
         {
             int write64 = Math.Min(size, int.MaxValue);
             stream.Write(data, 0, write64);
-            Marshal.WriteInt32(pcbWritten, write64);
+            if (pcbWritten != IntPtr.Zero)
+            {
+                Marshal.WriteInt32(pcbWritten, write64);
+            }
         }
 
         public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
         {
             // The COM seek origins 0, 1 and 2 line up with SeekOrigin Begin, Current and End,
-            // which is why a direct cast works.
-            Marshal.WriteInt32(plibNewPosition, (int)stream.Seek(dlibMove, (System.IO.SeekOrigin)dwOrigin));
+            // which is why a direct cast works. The new position is a 64-bit value, and the caller
+            // may pass a null pointer when it does not want it.
+            long position = stream.Seek(dlibMove, (System.IO.SeekOrigin)dwOrigin);
+            if (plibNewPosition != IntPtr.Zero)
+            {
+                Marshal.WriteInt64(plibNewPosition, position);
+            }
         }
 
         public void SetSize(long libNewSize)

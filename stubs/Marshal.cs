@@ -31,6 +31,11 @@ namespace RALVENIX
             System.Runtime.InteropServices.Marshal.WriteInt32(ptr, val);
         }
 
+        public static void WriteInt64(IntPtr ptr, long val)
+        {
+            System.Runtime.InteropServices.Marshal.WriteInt64(ptr, val);
+        }
+
         public static void Copy(IntPtr source, char[] destination, int startIndex, int length)
         {
             System.Runtime.InteropServices.Marshal.Copy(source, destination, startIndex, length);

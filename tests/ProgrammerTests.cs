@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
 using Xunit;
 
@@ -108,6 +110,27 @@ namespace RALVENIX.Tests
             status.WaitFinish();
             Assert.Equal(950.0, ReadOn("PORT2", "IdleSpeed"));
             Assert.Equal("Lab", ReadOn("PORT2", "Owner"));
+        }
+
+        [Fact]
+        public void MergedStreamSeeksWithOrWithoutAPositionSlot()
+        {
+            IStream stream = new Stream(Image());
+            IntPtr position = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.WriteInt64(position, -1);
+                stream.Seek(2, 0, position);
+                Assert.Equal(2, System.Runtime.InteropServices.Marshal.ReadInt64(position));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(position);
+            }
+            stream.Seek(-1, 1, IntPtr.Zero);
+            byte[] buffer = new byte[1];
+            stream.Read(buffer, 1, IntPtr.Zero);
+            Assert.Equal((byte)'?', buffer[0]);
         }
     }
 }
