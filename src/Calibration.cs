@@ -276,8 +276,10 @@ namespace RALVENIX
 
         public void GetDatabase(out Database database)
         {
-            // this.database is the COM field, because the out parameter shares its name.
+            // this.database is the COM field, because the out parameter shares its name. The
+            // Database shares this calibration's COM object, so its finalizer must not release it.
             database = new Database(this.database);
+            GC.SuppressFinalize(database);
         }
 
         public void Retrieve(out System.IO.Stream stream, EType type)

@@ -594,12 +594,12 @@ namespace RALVENIX
             this.session = session as COM.IECUServerSession;
         }
 
+        /// <summary>
+        /// The session belongs to the Session that handed it in, which releases it in Close; only
+        /// the reference is dropped here.
+        /// </summary>
         ~PortEnumerable()
         {
-            if (session != null)
-            {
-                Marshal.ReleaseComObject(session);
-            }
             session = null;
         }
 
@@ -802,9 +802,14 @@ namespace RALVENIX
             connection.GetCurrentDatabase(out database);
         }
 
+        /// <summary>
+        /// The Database shares this connection's COM object, which Close releases, so its finalizer
+        /// must not release it too.
+        /// </summary>
         public void GetCurrentDatabaseObject(out Database database)
         {
             database = new Database(this.database);
+            GC.SuppressFinalize(database);
         }
 
         public void GetDefaultDatabase(out string database)
