@@ -149,6 +149,8 @@ namespace RALVENIX
 
         void IDisposable.Dispose()
         {
+            if (enum_difference != null)
+                Marshal.ReleaseComObject(enum_difference);
             enum_difference = null;
         }
 

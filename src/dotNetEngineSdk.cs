@@ -660,6 +660,10 @@ namespace RALVENIX
 
         void IDisposable.Dispose()
         {
+            if (enum_portlocation != null)
+            {
+                Marshal.ReleaseComObject(enum_portlocation);
+            }
             enum_portlocation = null;
         }
 
