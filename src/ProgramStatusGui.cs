@@ -89,7 +89,10 @@ namespace RALVENIX
                                     // A new top-most owner keeps the popup above other windows.
                                     // When the report came through Invoke, the reporting thread
                                     // waits until OK is pressed.
-                                    MessageBox.Show(new Form() { TopMost = true }, info.Message.Text, "Programmer Popup Message", MessageBoxButtons.OK);
+                                    using (Form owner = new Form() { TopMost = true })
+                                    {
+                                        MessageBox.Show(owner, info.Message.Text, "Programmer Popup Message", MessageBoxButtons.OK);
+                                    }
                                     break;
                                 default:
                                     break;
