@@ -586,21 +586,13 @@ namespace RALVENIX
     internal class PortEnumerable : System.Collections.Generic.IEnumerable<PortLocation>
     {
         bool configured_only;
+        // Borrowed from the Session that handed it in, which releases it in Close.
         COM.IECUServerSession session;
 
         internal PortEnumerable(COM.IECUServerSession session, bool configured_only)
         {
             this.configured_only = configured_only;
             this.session = session as COM.IECUServerSession;
-        }
-
-        /// <summary>
-        /// The session belongs to the Session that handed it in, which releases it in Close; only
-        /// the reference is dropped here.
-        /// </summary>
-        ~PortEnumerable()
-        {
-            session = null;
         }
 
         PortsEnumerator GetEnumerator()
