@@ -87,16 +87,16 @@ namespace RALVENIX
     }
 
 
-    class DifferencesEnumreable : IEnumerable<ParameterDifference>
+    class DifferencesEnumerable : IEnumerable<ParameterDifference>
     {
         private IEnumDifference enum_difference = null;
 
-        internal DifferencesEnumreable (IEnumDifference difference)
+        internal DifferencesEnumerable (IEnumDifference difference)
         {
             enum_difference = difference;
         }
 
-        ~DifferencesEnumreable()
+        ~DifferencesEnumerable()
         {
             if (enum_difference != null)
                 Marshal.ReleaseComObject(enum_difference);

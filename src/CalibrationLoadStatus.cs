@@ -250,7 +250,7 @@ namespace RALVENIX
             // Both calibrations must be wrappers from this library, since their internal COM
             // objects are passed straight through.
             calSession.Compare(referenceCalibration.calibration, targetCalibration.calibration, format, out enum_diff);
-            return new DifferencesEnumreable(enum_diff);
+            return new DifferencesEnumerable(enum_diff);
         }
 
         /// <summary>
