@@ -183,7 +183,7 @@ namespace RALVENIX
         {
             get
             {
-                return (Object)difference.Value;
+                return difference.Value;
             }
         }
 
@@ -191,7 +191,7 @@ namespace RALVENIX
         {
             get
             {
-                return (ParameterDifference)difference.Value;
+                return difference.Value;
             }
             
         }

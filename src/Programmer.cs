@@ -63,7 +63,7 @@ namespace RALVENIX
 
         public void ModuleDefnDataMerge(System.IO.Stream stream, uint options, out Merger merger)
         {
-            IStream native_stream = (IStream)new Stream(stream);
+            IStream native_stream = new Stream(stream);
             IECUServerMerger native_merger;
 
             moduledefn.ModuleDefnDataMerge(native_stream, options, out native_merger);

@@ -270,7 +270,7 @@ namespace RALVENIX
 
         internal EnumPairEnumerable(COM.IEnumEnumPair pair)
         {
-            enum_enumpair = pair as COM.IEnumEnumPair;
+            enum_enumpair = pair;
         }
 
         ~EnumPairEnumerable()
@@ -312,7 +312,7 @@ namespace RALVENIX
 
         internal EnumPairEnumerator(COM.IEnumEnumPair cenum_enumpair)
         {
-            enum_enumpair = cenum_enumpair as COM.IEnumEnumPair;
+            enum_enumpair = cenum_enumpair;
         }
 
         ~EnumPairEnumerator()
@@ -392,7 +392,7 @@ namespace RALVENIX
 
         internal ParameterInfoEnumerable(COM.IEnumParameter parameter)
         {
-            enum_parameter = parameter as COM.IEnumParameter;
+            enum_parameter = parameter;
         }
 
         ~ParameterInfoEnumerable()
@@ -433,7 +433,7 @@ namespace RALVENIX
 
         internal ParameterInfoEnumerator(COM.IEnumParameter cenum_parameter)
         {
-            enum_parameter = cenum_parameter as COM.IEnumParameter;
+            enum_parameter = cenum_parameter;
         }
 
         ~ParameterInfoEnumerator()
@@ -492,7 +492,7 @@ namespace RALVENIX
         /// </summary>
         internal Database(COM.IECUServerDatabase cdatabase)
         {
-            database = cdatabase as COM.IECUServerDatabase;
+            database = cdatabase;
             database2 = (COM.IECUServerDatabase2)database;
         }
 
@@ -592,7 +592,7 @@ namespace RALVENIX
         internal PortEnumerable(COM.IECUServerSession session, bool configured_only)
         {
             this.configured_only = configured_only;
-            this.session = session as COM.IECUServerSession;
+            this.session = session;
         }
 
         PortsEnumerator GetEnumerator()
