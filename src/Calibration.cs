@@ -295,11 +295,10 @@ namespace RALVENIX
             native_stream.Stat(out stat, 0);
 
             byte[] array = new byte[stat.cbSize];
-            IntPtr bytes_read = new IntPtr();
 
             // The whole stream is read in one call sized by Stat. The zero IntPtr tells
             // IStream.Read not to return the count of bytes read.
-            native_stream.Read(array, (int)stat.cbSize, bytes_read);
+            native_stream.Read(array, (int)stat.cbSize, IntPtr.Zero);
 
             stream = new MemoryStream(array);
         }
@@ -317,9 +316,8 @@ namespace RALVENIX
             native_stream.Stat(out stat, 0);
 
             byte[] array = new byte[stat.cbSize];
-            IntPtr bytes_read = new IntPtr();
 
-            native_stream.Read(array, (int)stat.cbSize, bytes_read);
+            native_stream.Read(array, (int)stat.cbSize, IntPtr.Zero);
 
             stream = new MemoryStream(array);
         }

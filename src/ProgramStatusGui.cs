@@ -19,19 +19,14 @@ namespace RALVENIX
 
         public void OnReport(uint userData, ReportInfo[] infos)
         {
-            MethodInvoker method = null;
-
             // Reports can arrive on a thread other than the form's. Invoke runs them on the UI
             // thread and blocks the caller until they finish.
             if (InvokeRequired)
             {
-                if (method == null)
+                MethodInvoker method = delegate()
                 {
-                    method = delegate()
-                    {
-                        OnReportLocal(userData, infos);
-                    };
-                }
+                    OnReportLocal(userData, infos);
+                };
                 this.Invoke(method);
             }
             else

@@ -891,8 +891,7 @@ namespace RALVENIX
         /// </summary>
         public void Read(byte[] buffer, int size, IntPtr bytes_read)
         {
-            int read64 = Math.Min(size, int.MaxValue);
-            int read = stream.Read(buffer, 0, read64);
+            int read = stream.Read(buffer, 0, size);
             if (bytes_read != IntPtr.Zero)
             {
                 Marshal.WriteInt32(bytes_read, read);
@@ -901,11 +900,10 @@ namespace RALVENIX
 
         public void Write(byte[] data, int size, IntPtr pcbWritten)
         {
-            int write64 = Math.Min(size, int.MaxValue);
-            stream.Write(data, 0, write64);
+            stream.Write(data, 0, size);
             if (pcbWritten != IntPtr.Zero)
             {
-                Marshal.WriteInt32(pcbWritten, write64);
+                Marshal.WriteInt32(pcbWritten, size);
             }
         }
 
