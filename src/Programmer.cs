@@ -38,7 +38,7 @@ namespace RALVENIX
 
             // The cookie from Advise is kept on the sink itself. Each call to Advise replaces
             // ssink.
-            ssink.SetObject(cookie);
+            ssink.SetCookie(cookie);
 
         }
 

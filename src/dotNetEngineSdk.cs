@@ -970,7 +970,7 @@ namespace RALVENIX
 
     internal class StatusSink : COM.IProgrammerStatus
     {
-        object ob;
+        object cookie;
         IProgrammerStatus sink;
 
         public StatusSink(IProgrammerStatus sink)
@@ -978,9 +978,9 @@ namespace RALVENIX
             this.sink = sink;
         }
 
-        internal void SetObject(object obj)
+        internal void SetCookie(object cookie)
         {
-            ob = obj;
+            this.cookie = cookie;
         }
 
         /// <summary>
