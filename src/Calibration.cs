@@ -350,9 +350,9 @@ namespace RALVENIX
 
         public void LookupParameter ( string param, out ParameterInfo info )
         {           
-            COM.S_PARAMETERINFO i = new S_PARAMETERINFO();
-            database2.LookupParameter(param, out i);
-            info = new ParameterInfo(i);
+            COM.S_PARAMETERINFO native_info = new S_PARAMETERINFO();
+            database2.LookupParameter(param, out native_info);
+            info = new ParameterInfo(native_info);
         }
         
     }

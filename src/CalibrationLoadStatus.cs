@@ -32,7 +32,7 @@ namespace RALVENIX
 
     class LoadCalibrationStatusSink : COM.ILoadCalibrationStatus
     {
-        Object ob;
+        Object cookie;
 
         ILoadCalibrationStatus sink;
 
@@ -41,12 +41,12 @@ namespace RALVENIX
             this.sink = sink;
 	    }
 
-        internal void SetObject(object obj)
+        internal void SetCookie(object cookie)
         {
-            ob = obj;
+            this.cookie = cookie;
         }
 
-        #region ILoadCalibrationStatusSink Members
+        #region COM.ILoadCalibrationStatus Members
 
         public void OnReport(uint user_data, uint count, IntPtr pinfos)
         {
@@ -227,20 +227,20 @@ namespace RALVENIX
         public void LoadOffline(System.IO.Stream stream, ELoadFormat format, ILoadCalibrationStatus sink, out Calibration calibration)
         {
 	        System.Runtime.InteropServices.ComTypes.IStream native_stream = new RALVENIX.Stream(stream);
-	        IECUCalibration calibration2;
+	        IECUCalibration native_calibration;
             
-            calSession.LoadOffline(native_stream, (E_CALLOADFORMAT)format, new LoadCalibrationStatusSink(sink), 0, out calibration2);
+            calSession.LoadOffline(native_stream, (E_CALLOADFORMAT)format, new LoadCalibrationStatusSink(sink), 0, out native_calibration);
         
-            calibration = new Calibration(calibration2);
+            calibration = new Calibration(native_calibration);
         }
 
         public void LoadOnline(String location, ILoadCalibrationStatus sink, out Calibration calibration)
         {
-            IECUCalibration calibration2;
+            IECUCalibration native_calibration;
 
-            calSession.LoadOnline(location, new LoadCalibrationStatusSink(sink), 0, out calibration2);
+            calSession.LoadOnline(location, new LoadCalibrationStatusSink(sink), 0, out native_calibration);
 
-            calibration = new Calibration(calibration2);
+            calibration = new Calibration(native_calibration);
         }
 
         public IEnumerable<ParameterDifference> Compare ( Calibration referenceCalibration, Calibration targetCalibration, uint format )
@@ -277,10 +277,10 @@ namespace RALVENIX
 
         public Object Upgrade(Calibration fromCalibration, Calibration toCalibration, uint options)
         {
-            Object o = null;
+            Object report = null;
 
-            calSession.Upgrade(fromCalibration.calibration, toCalibration.calibration, options, out o);
-            return o;
+            calSession.Upgrade(fromCalibration.calibration, toCalibration.calibration, options, out report);
+            return report;
         }
 
         public enum ELoadFormat
